@@ -204,8 +204,8 @@ namespace ZaldeVik
 
 
 						// No recursion into framework or system paths, or when nothing was found.
-						// The match is case-sensitive and lowercase.
-						if(_path.IndexOf("framework") == -1 && _path.IndexOf("system.") == -1 && _path !="")
+						// The match ignores case.
+						if(_path.ToLower().IndexOf("framework") == -1 && _path.ToLower().IndexOf("system.") == -1 && _path !="")
 							AddReferenceToXml(_path);
 						XmlFile.Append("</REF>\n");
 				}
@@ -219,9 +219,9 @@ namespace ZaldeVik
 			string path;
 			// check if its a file or dir
 			if(m_FilePath.IndexOf(".dll") > -1 || m_FilePath.IndexOf(".exe") > -1)
-				path = m_FilePath.Substring(0, m_FilePath.LastIndexOf(@"\")+1) + asmName + ".DLL";
+				path = m_FilePath.Substring(0, m_FilePath.LastIndexOfAny(new char[] {'\\', '/'})+1) + asmName + ".dll";
 			else
-				path = m_FilePath.Substring(0, m_FilePath.LastIndexOf(@"\")+1) + @"bin\" + asmName + ".DLL";
+				path = m_FilePath.Substring(0, m_FilePath.LastIndexOfAny(new char[] {'\\', '/'})+1) + "bin" + System.IO.Path.DirectorySeparatorChar + asmName + ".dll";
 
 			if(File.Exists(path))
 			{

@@ -1,4 +1,5 @@
-using System.Reflection;
+using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 using Xunit;
 
@@ -6,19 +7,33 @@ namespace ZaldeVik.Tests
 {
 	public class Form1Tests
 	{
-		internal static object Field(object o, string name)
-		{
-			return o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-		}
-
 		[Fact]
 		public void StartLoadsTheFiveImages()
 		{
 			using(Form1 form = new Form1())
 			{
-				ImageList images = (ImageList) Field(form, "imageList1");
+				ImageList images = (ImageList) Sample.Field(form, "imageList1");
 				Assert.Equal(5, images.Images.Count);
 				Assert.Equal(32, images.Images[4].Width);
+			}
+		}
+
+		[Fact]
+		public void GoOnAnAssemblyDrawsItsMarkedReferences()
+		{
+			using(Form1 form = Sample.Go(Sample.App, false))
+			{
+				TreeNode root = ((TreeView) Sample.Field(form, "treeView1")).Nodes[0];
+				TreeNode lib = Sample.Child(root, "Lib");
+				Assert.Equal(0, lib.ImageIndex);
+				Assert.Equal(Color.LightGreen, lib.BackColor);
+				Assert.Equal(3, Sample.Child(lib, "mscorlib").ImageIndex);
+				Assert.Equal(2, Sample.Child(root, "Mono.Security").ImageIndex);
+				Assert.Equal(3, Sample.Child(root, "mscorlib").ImageIndex);
+				Assert.Equal(Color.Red, Sample.Child(root, "Ghost").BackColor);
+				Assert.Null(Sample.Child(root, "System.Xml"));
+				string rel = File.ReadAllText(Path.Combine(Sample.Root, "Rel.xml"));
+				Assert.Contains("fullname=\"Ghost, Version=0.0.0.0, Culture=neutral, PublicKeyToken=null\" path=\"none\" exist=\"false\" loc=\"NON\"", rel);
 			}
 		}
 	}

@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+using Microsoft.Win32;
+using Xunit;
+
+namespace ZaldeVik.Tests
+{
+	public class ReadProjectTests
+	{
+		[Fact]
+		public void SystemReferencesShowOnlyAtAllLevels()
+		{
+			Assert.DoesNotContain("System.Xml,", new ReadProject(Sample.App, false).GetReferencToFile());
+			Assert.Contains("System.Xml,", new ReadProject(Sample.App, true).GetReferencToFile());
+		}
+
+		[Fact]
+		public void GacReferenceInComPlusIsMarkedCom()
+		{
+			string clsid = "{" + Guid.NewGuid().ToString().ToUpper() + "}";
+			string catalog = Path.Combine(Sample.Root, "catalog.xml");
+			RegistryKey key = Registry.ClassesRoot.CreateSubKey(@"CLSID\" + clsid + @"\InprocServer32");
+			key.SetValue("Assembly", Sample.MonoSecurity);
+			key.Close();
+			try
+			{
+				Environment.SetEnvironmentVariable("COMADMIN_CATALOG", catalog);
+				File.WriteAllText(catalog, "<Catalog><Application Key=\"{A}\"><Component CLSID=\"" + clsid + "\"/></Application></Catalog>");
+				Assert.Contains("Mono.Security.dll\" exist=\"true\" loc=\"COM\"", new ReadProject(Sample.App, false).GetReferencToFile());
+				File.WriteAllText(catalog, "<Catalog><Application Key=\"{A}\"><Component CLSID=\"{0}\"/></Application></Catalog>");
+				Assert.Contains("Mono.Security.dll\" exist=\"true\" loc=\"GAC\"", new ReadProject(Sample.App, false).GetReferencToFile());
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("COMADMIN_CATALOG", null);
+				Registry.ClassesRoot.DeleteSubKeyTree(@"CLSID\" + clsid);
+			}
+		}
+	}
+}
