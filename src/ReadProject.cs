@@ -34,7 +34,7 @@ namespace ZaldeVik
 		{
 
 			// A .dll or .exe is analysed directly. For a project, the output is taken to be
-			// bin\<AssemblyName>.DLL next to the project file.
+			// bin\<AssemblyName>.dll next to the project file.
 			if(m_FilePath.IndexOf(".dll") > -1 || m_FilePath.IndexOf(".exe") > -1)
 				return m_FilePath;
 
@@ -48,7 +48,7 @@ namespace ZaldeVik
 			// If there are several Settings elements, the last one's AssemblyName wins.
 			while (AssemblyName.MoveNext())
 				sAssemblyName = AssemblyName.Current.GetAttribute("AssemblyName", "");
-			string sPath = m_FilePath.Substring(0, m_FilePath.LastIndexOf(@"\")+1) + @"bin\" + sAssemblyName + ".DLL";
+			string sPath = m_FilePath.Substring(0, m_FilePath.LastIndexOfAny(new char[] {'\\', '/'})+1) + "bin" + Path.DirectorySeparatorChar + sAssemblyName + ".dll";
 			return sPath;
 			}
 			catch(Exception ex)
@@ -132,7 +132,7 @@ namespace ZaldeVik
 				XPathDocument AssXPD = new XPathDocument(AssemPath);
 				StringBuilder XmlFilePaths = new StringBuilder();
 				string strFullPath ;
-				string appPath = m_FilePath.Substring(0, m_FilePath.LastIndexOf(@"\")+1);
+				string appPath = m_FilePath.Substring(0, m_FilePath.LastIndexOfAny(new char[] {'\\', '/'})+1);
 
 
 				//get root navigator
@@ -147,7 +147,7 @@ namespace ZaldeVik
 					if(Files.Current.GetAttribute("DependentUpon", "") == "")
 					{
 						// Non dependent Files
-						strFullPath = m_FilePath.Substring(0, m_FilePath.LastIndexOf(@"\")+1) + Files.Current.GetAttribute("RelPath", "");
+						strFullPath = appPath + Files.Current.GetAttribute("RelPath", "");
 						if(File.Exists(strFullPath))
 							XmlFilePaths.Append("<File path=\"" + Files.Current.GetAttribute("RelPath", "") + "\" exist=\"true\"/>\n");
 						else

@@ -36,5 +36,28 @@ namespace ZaldeVik.Tests
 				Assert.Contains("fullname=\"Ghost, Version=0.0.0.0, Culture=neutral, PublicKeyToken=null\" path=\"none\" exist=\"false\" loc=\"NON\"", rel);
 			}
 		}
+
+		[Fact]
+		public void GoOnAProjectDrawsItsReferencesAndFiles()
+		{
+			string dir = Path.Combine(Sample.Root, "proj");
+			Directory.CreateDirectory(Path.Combine(dir, "bin"));
+			File.Copy(Sample.App, Path.Combine(dir, "bin/App.dll"), true);
+			File.Copy(Path.Combine(Sample.AppDir, "Lib.dll"), Path.Combine(dir, "bin/Lib.dll"), true);
+			File.WriteAllText(Path.Combine(dir, "Present.cs"), "");
+			File.WriteAllText(Path.Combine(dir, "App.csproj"), "<VisualStudioProject><CSHARP><Build><Settings AssemblyName=\"App\"/></Build>"
+				+ "<Files><Include><File RelPath=\"Present.cs\"/><File RelPath=\"Missing.cs\"/><File RelPath=\"Present.resx\" DependentUpon=\"Present.cs\"/>"
+				+ "</Include></Files></CSHARP></VisualStudioProject>");
+			using(Form1 form = Sample.Go(Path.Combine(dir, "App.csproj"), false))
+			{
+				TreeNode root = ((TreeView) Sample.Field(form, "treeView1")).Nodes[0];
+				Assert.Equal(0, Sample.Child(root, "Lib").ImageIndex);
+				TreeNode files = Sample.Child(root, "Files");
+				Assert.Equal(2, files.Nodes.Count);
+				Assert.Equal(Color.LightGreen, Sample.Child(files, "Present.cs").BackColor);
+				Assert.Equal(Color.Red, Sample.Child(files, "Missing.cs").BackColor);
+				Assert.Contains("<File path=\"Missing.cs\" exist=\"false\"/>", File.ReadAllText(Path.Combine(Sample.Root, "Files.xml")));
+			}
+		}
 	}
 }
