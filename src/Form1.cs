@@ -37,7 +37,7 @@ namespace ZaldeVik
 		public Hashtable GetDests()
 		{
 			Hashtable ht = new Hashtable();
-			SqlConnection sqlConnection = new SqlConnection("data source=dbserver.example;initial catalog=U341_Install;password=<password>;persist security info=True;user id=<user>;workstation id=workstation.example;packet size=4096");
+			SqlConnection sqlConnection = new SqlConnection(System.Configuration.ConfigurationSettings.AppSettings["ConnectionString"]);
 			sqlConnection.Open();
 
 			SqlCommand command = new SqlCommand("SELECT ID_NAME, ID_ID FROM Inst_InstallDest", sqlConnection);
@@ -62,7 +62,7 @@ namespace ZaldeVik
 		public ArrayList GetDestServers(int ServerID)
 		{
 			ArrayList al = new ArrayList();
-			SqlConnection sqlConnection = new SqlConnection("data source=dbserver.example;initial catalog=U341_Install;password=<password>;persist security info=True;user id=<user>;workstation id=workstation.example;packet size=4096");
+			SqlConnection sqlConnection = new SqlConnection(System.Configuration.ConfigurationSettings.AppSettings["ConnectionString"]);
 			sqlConnection.Open();
 
 			SqlCommand command = new SqlCommand("SELECT DS_SERVER_NAME FROM dbo.Inst_DestServers WHERE"
@@ -89,7 +89,7 @@ namespace ZaldeVik
 		public bool IsActionValid( string GUID, string InstID, int DestId)
 		{
 			bool ret = false;
-			SqlConnection sqlConnection = new SqlConnection("data source=dbserver.example;initial catalog=U341_Install;password=<password>;persist security info=True;user id=<user>;workstation id=workstation.example;packet size=4096");
+			SqlConnection sqlConnection = new SqlConnection(System.Configuration.ConfigurationSettings.AppSettings["ConnectionString"]);
 			sqlConnection.Open();
 			SqlCommand command = new SqlCommand(
 				"SELECT  IR_REQ_ID FROM Inst_InstallRequest WHERE (IR_341_NUM = @InstID"
@@ -111,7 +111,7 @@ namespace ZaldeVik
 		{
 
 
-		SqlConnection sqlConnection = new SqlConnection("data source=dbserver.example;initial catalog=U341_Install;password=<password>;persist security info=True;user id=<user>;workstation id=workstation.example;packet size=4096");
+		SqlConnection sqlConnection = new SqlConnection(System.Configuration.ConfigurationSettings.AppSettings["ConnectionString"]);
 			sqlConnection.Open();
 
 			SqlCommand command = new SqlCommand(
