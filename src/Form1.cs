@@ -134,7 +134,7 @@ namespace ZaldeVik
 		/// <summary>
 		/// Root of the shared program folders.
 		/// </summary>
-		private const string BasePath = @"Q:\IntraNetProg\";
+		private string BasePath = System.Configuration.ConfigurationSettings.AppSettings["BasePath"];
 		private string RefsXml = "";
 		private string FilesXML = "";
 		private System.Windows.Forms.OpenFileDialog openFileDialog1;
@@ -360,6 +360,7 @@ namespace ZaldeVik
 			// GetFiles reads the project again, so it must run after FillTree has rebuilt
 			// Nodes[0].
 			FillTreeWithFiles(oProject.GetFiles(textBox1.Text));
+			btnInstall.Enabled = true;
 			this.Cursor = Cursors.Default;
 		}
 
@@ -492,10 +493,25 @@ namespace ZaldeVik
 
 		private void btnInstall_Click(object sender, System.EventArgs e)
 		{
+			this.Cursor = Cursors.WaitCursor;
+			string InstallDir = BasePath + Path.GetFileNameWithoutExtension(textBox1.Text) + @"\";
+			Directory.CreateDirectory(InstallDir);
+			// The program is a project's bin folder, or the folder that holds a .dll or .exe
+			string SourceDir = Path.GetDirectoryName(textBox1.Text) + Path.DirectorySeparatorChar;
+			if(textBox1.Text.IndexOf(".dll") == -1 && textBox1.Text.IndexOf(".exe") == -1)
+				SourceDir += "bin" + Path.DirectorySeparatorChar;
+			CopyDirContent(SourceDir, InstallDir);
+			CopySharedFiles("GAC", InstallDir);
+			CopySharedFiles("COM", InstallDir);
+			CraeteInstallMetaData(InstallDir);
+			this.Cursor = Cursors.Default;
 		}
 
-		private void CraeteInstallMetaData()
+		private void CraeteInstallMetaData(string DestDir)
 		{
+			File.Copy(RefsXml, DestDir + "Rel.xml", true);
+			if(FilesXML != "")
+				File.Copy(FilesXML, DestDir + "Files.xml", true);
 		}
 
 
@@ -509,7 +525,7 @@ namespace ZaldeVik
 			string[] DestFiles = Directory.GetFiles(sourceDir);
 			foreach(string file in DestFiles)
 			{
-				string fileName = file.Substring(file.LastIndexOf(@"\")+1);
+				string fileName = Path.GetFileName(file);
 				if((File.GetAttributes(sourceDir + fileName) & FileAttributes.ReadOnly) ==  FileAttributes.ReadOnly)
 				{
 					throw new Exception("File " + sourceDir + fileName + "Is read only!");
@@ -541,10 +557,10 @@ namespace ZaldeVik
 			{
 				// get the path attr
 				string Path2Copy = trueIter1.Current.GetAttribute("path","");
-				// remove "file:///"
-				Path2Copy = Path2Copy.Substring("file:///".Length);
+				// the local path of the "file:///" URI
+				Path2Copy = new Uri(Path2Copy).LocalPath;
 				// get the file name from the file path
-				string FileName = Path2Copy.Substring(Path2Copy.LastIndexOf("/")+1 );
+				string FileName = Path.GetFileName(Path2Copy);
 
 				// Check for readOnly Status
 				if((File.GetAttributes(Path2Copy) & FileAttributes.ReadOnly) ==  FileAttributes.ReadOnly)

@@ -59,5 +59,22 @@ namespace ZaldeVik.Tests
 				Assert.Contains("<File path=\"Missing.cs\" exist=\"false\"/>", File.ReadAllText(Path.Combine(Sample.Root, "Files.xml")));
 			}
 		}
+
+		[Fact]
+		public void CreateInstallCopiesTheProgramItsSharedFilesAndRelXml()
+		{
+			string install = "/tmp/ZaldeVik.Tests.Install/App/";
+			if(Directory.Exists(install))
+				Directory.Delete(install, true);
+			using(Form1 form = Sample.Go(Sample.App, false))
+			{
+				Assert.True(((Button) Sample.Field(form, "btnInstall")).Enabled);
+				Sample.Click(form, "btnInstall_Click");
+			}
+			Assert.True(File.Exists(install + "App.dll"));
+			Assert.True(File.Exists(install + "Lib.dll"));
+			Assert.True(File.Exists(install + "Mono.Security.dll"));
+			Assert.Contains("loc=\"GAC\"", File.ReadAllText(install + "Rel.xml"));
+		}
 	}
 }
