@@ -37,24 +37,26 @@ namespace ZaldeVik
 		public Hashtable GetDests()
 		{
 			Hashtable ht = new Hashtable();
-			SqlConnection sqlConnection = new SqlConnection(System.Configuration.ConfigurationSettings.AppSettings["ConnectionString"]);
-			sqlConnection.Open();
+			using(SqlConnection sqlConnection = new SqlConnection(System.Configuration.ConfigurationSettings.AppSettings["ConnectionString"]))
+			{
+				sqlConnection.Open();
 
-			SqlCommand command = new SqlCommand("SELECT ID_NAME, ID_ID FROM Inst_InstallDest", sqlConnection);
+				SqlCommand command = new SqlCommand("SELECT ID_NAME, ID_ID FROM Inst_InstallDest", sqlConnection);
 
-			System.Data.SqlClient.SqlDataReader reader = command.ExecuteReader();
+				System.Data.SqlClient.SqlDataReader reader = command.ExecuteReader();
 
-			ServersData svd;
-			int __i = 0;
-			while(reader.Read()){
-				// Column 1 is read as the ID and column 0 as the name, the reverse of the SELECT
-				// order.
-				svd = new ServersData((int)(reader.GetSqlInt32(1)), (string) reader.GetSqlString(0));
-				ht.Add (__i, svd);
-				__i++;
+				ServersData svd;
+				int __i = 0;
+				while(reader.Read()){
+					// Column 1 is read as the ID and column 0 as the name, the reverse of the SELECT
+					// order.
+					svd = new ServersData((int)(reader.GetSqlInt32(1)), (string) reader.GetSqlString(0));
+					ht.Add (__i, svd);
+					__i++;
+				}
+				reader.Close();
+				sqlConnection.Close();
 			}
-			reader.Close();
-			sqlConnection.Close();
 			return ht;
 
 		}
@@ -62,21 +64,23 @@ namespace ZaldeVik
 		public ArrayList GetDestServers(int ServerID)
 		{
 			ArrayList al = new ArrayList();
-			SqlConnection sqlConnection = new SqlConnection(System.Configuration.ConfigurationSettings.AppSettings["ConnectionString"]);
-			sqlConnection.Open();
+			using(SqlConnection sqlConnection = new SqlConnection(System.Configuration.ConfigurationSettings.AppSettings["ConnectionString"]))
+			{
+				sqlConnection.Open();
 
-			SqlCommand command = new SqlCommand("SELECT DS_SERVER_NAME FROM dbo.Inst_DestServers WHERE"
-				+ "(DS_ID_ID =" + Convert.ToString( ServerID ) + ")",sqlConnection);
+				SqlCommand command = new SqlCommand("SELECT DS_SERVER_NAME FROM dbo.Inst_DestServers WHERE"
+					+ "(DS_ID_ID =" + Convert.ToString( ServerID ) + ")",sqlConnection);
 
-			System.Data.SqlClient.SqlDataReader reader = command.ExecuteReader();
+				System.Data.SqlClient.SqlDataReader reader = command.ExecuteReader();
 
-			while(reader.Read()){
-				// Server names are trimmed because fixed-width columns come back padded with
-				// trailing spaces.
-				al.Add(((string) reader.GetSqlString(0)).Trim());
+				while(reader.Read()){
+					// Server names are trimmed because fixed-width columns come back padded with
+					// trailing spaces.
+					al.Add(((string) reader.GetSqlString(0)).Trim());
+				}
+				reader.Close();
+				sqlConnection.Close();
 			}
-			reader.Close();
-			sqlConnection.Close();
 
 			return al;
 
@@ -89,18 +93,20 @@ namespace ZaldeVik
 		public bool IsActionValid( string GUID, string InstID, int DestId)
 		{
 			bool ret = false;
-			SqlConnection sqlConnection = new SqlConnection(System.Configuration.ConfigurationSettings.AppSettings["ConnectionString"]);
-			sqlConnection.Open();
-			SqlCommand command = new SqlCommand(
-				"SELECT  IR_REQ_ID FROM Inst_InstallRequest WHERE (IR_341_NUM = @InstID"
-				+ ") and IR_REQ_ID = @GUID and IR_DEST =" + DestId.ToString(), sqlConnection);
-			command.Parameters.AddWithValue("@InstID", (object)InstID ?? "");
-			command.Parameters.AddWithValue("@GUID", (object)GUID ?? "");
-			// ExecuteScalar returns null when no row matches, and that null is what makes the
-			// result false.
-			string Res = (string) command.ExecuteScalar();
-			if(Res != null){ ret = true;}
-			sqlConnection.Close();
+			using(SqlConnection sqlConnection = new SqlConnection(System.Configuration.ConfigurationSettings.AppSettings["ConnectionString"]))
+			{
+				sqlConnection.Open();
+				SqlCommand command = new SqlCommand(
+					"SELECT  IR_REQ_ID FROM Inst_InstallRequest WHERE (IR_341_NUM = @InstID"
+					+ ") and IR_REQ_ID = @GUID and IR_DEST =" + DestId.ToString(), sqlConnection);
+				command.Parameters.AddWithValue("@InstID", (object)InstID ?? "");
+				command.Parameters.AddWithValue("@GUID", (object)GUID ?? "");
+				// ExecuteScalar returns null when no row matches, and that null is what makes the
+				// result false.
+				string Res = (string) command.ExecuteScalar();
+				if(Res != null){ ret = true;}
+				sqlConnection.Close();
+			}
 			return ret;
 		}
 
@@ -111,14 +117,16 @@ namespace ZaldeVik
 		{
 
 
-		SqlConnection sqlConnection = new SqlConnection(System.Configuration.ConfigurationSettings.AppSettings["ConnectionString"]);
-			sqlConnection.Open();
+			using(SqlConnection sqlConnection = new SqlConnection(System.Configuration.ConfigurationSettings.AppSettings["ConnectionString"]))
+			{
+				sqlConnection.Open();
 
-			SqlCommand command = new SqlCommand(
-				"delete FROM Inst_InstallRequest WHERE IR_REQ_ID = @GUID", sqlConnection);
-			command.Parameters.AddWithValue("@GUID", (object)GUID ?? "");
-			command.ExecuteNonQuery();
-			sqlConnection.Close();
+				SqlCommand command = new SqlCommand(
+					"delete FROM Inst_InstallRequest WHERE IR_REQ_ID = @GUID", sqlConnection);
+				command.Parameters.AddWithValue("@GUID", (object)GUID ?? "");
+				command.ExecuteNonQuery();
+				sqlConnection.Close();
+			}
 
 
 		}
@@ -429,10 +437,10 @@ namespace ZaldeVik
 			XPathNavigator xpn = xpd.CreateNavigator();
 			xpn.MoveToRoot();
 			// Moves down to REFS and then its first REF. An assembly with no kept references
-			// leaves REFS empty.
+			// leaves REFS empty, and adds no node.
 			xpn.MoveToFirstChild();
-			xpn.MoveToFirstChild();
-			AddNodes(treeView1.Nodes[0], xpn);
+			if(xpn.MoveToFirstChild())
+				AddNodes(treeView1.Nodes[0], xpn);
 		}
 
 		/// <summary>
@@ -498,7 +506,7 @@ namespace ZaldeVik
 			Directory.CreateDirectory(InstallDir);
 			// The program is a project's bin folder, or the folder that holds a .dll or .exe
 			string SourceDir = Path.GetDirectoryName(textBox1.Text) + Path.DirectorySeparatorChar;
-			if(textBox1.Text.IndexOf(".dll") == -1 && textBox1.Text.IndexOf(".exe") == -1)
+			if(textBox1.Text.ToLower().IndexOf(".dll") == -1 && textBox1.Text.ToLower().IndexOf(".exe") == -1)
 				SourceDir += "bin" + Path.DirectorySeparatorChar;
 			CopyDirContent(SourceDir, InstallDir);
 			CopySharedFiles("GAC", InstallDir);

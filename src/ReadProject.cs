@@ -3,6 +3,8 @@ using System.Xml.XPath;
 using System.Text;
 using System.Reflection;
 using System.IO;
+using System.Collections;
+using System.Security;
 using System.Runtime.InteropServices;
 using Interop.COMAdmin;
 
@@ -14,6 +16,8 @@ namespace ZaldeVik
 		private bool AllLevels = false;
 		private string m_FilePath = "";
 		private StringBuilder XmlFile = new StringBuilder();
+		// Paths of the assemblies whose REF elements are still open
+		private ArrayList OpenPaths = new ArrayList();
 
 		public ReadProject()
 		{
@@ -26,7 +30,7 @@ namespace ZaldeVik
 			m_FilePath = FilePath;
 			// A project file is loaded as XML at construction. For a .dll or .exe, oXmlReader
 			// stays null, and the methods that read it return early first.
-			if(m_FilePath.IndexOf(".dll") == -1 && m_FilePath.IndexOf(".exe") == -1)
+			if(m_FilePath.ToLower().IndexOf(".dll") == -1 && m_FilePath.ToLower().IndexOf(".exe") == -1)
 				oXmlReader  = new XPathDocument(m_FilePath);
 		}
 
@@ -35,7 +39,7 @@ namespace ZaldeVik
 
 			// A .dll or .exe is analysed directly. For a project, the output is taken to be
 			// bin\<AssemblyName>.dll next to the project file.
-			if(m_FilePath.IndexOf(".dll") > -1 || m_FilePath.IndexOf(".exe") > -1)
+			if(m_FilePath.ToLower().IndexOf(".dll") > -1 || m_FilePath.ToLower().IndexOf(".exe") > -1)
 				return m_FilePath;
 
 			XPathNavigator navigator;
@@ -54,14 +58,14 @@ namespace ZaldeVik
 			catch(Exception ex)
 			{
 				string err = ex.Message;
-				// An empty path goes to Assembly.LoadFrom in AddReferenceToXml.
-				return "";
+				throw;
 			}
 			
 		}
 
 		public string GetReferencToFile()
 		{
+			XmlFile.Length = 0;
 			XmlFile.Append("<REFS>");
 			AddReferenceToXml( GetAssemblyName()); 
 			XmlFile.Append("</REFS>");
@@ -94,6 +98,7 @@ namespace ZaldeVik
 				catch(Exception ex)
 				{
 					string err = ex.Message;
+					continue;
 				}
 				_revIComps.Populate();
 				foreach (Interop.COMAdmin.ICatalogObject _revIComp in _revIComps) 
@@ -106,6 +111,7 @@ namespace ZaldeVik
 					if(CompReg != null)
 					{
 						object o = CompReg.GetValue("Assembly");
+						CompReg.Close();
 						if(o !=null)
 						{
 							// The comparison is exact and case-sensitive on the full display name.
@@ -124,7 +130,7 @@ namespace ZaldeVik
 
 		public string GetFiles(string AssemPath)
 		{
-			if(m_FilePath.IndexOf(".dll") > -1 || m_FilePath.IndexOf(".exe") > -1)
+			if(m_FilePath.ToLower().IndexOf(".dll") > -1 || m_FilePath.ToLower().IndexOf(".exe") > -1)
 				return "";
 
 				XPathNavigator navigator;
@@ -149,9 +155,9 @@ namespace ZaldeVik
 						// Non dependent Files
 						strFullPath = appPath + Files.Current.GetAttribute("RelPath", "");
 						if(File.Exists(strFullPath))
-							XmlFilePaths.Append("<File path=\"" + Files.Current.GetAttribute("RelPath", "") + "\" exist=\"true\"/>\n");
+							XmlFilePaths.Append("<File path=\"" + SecurityElement.Escape(Files.Current.GetAttribute("RelPath", "")) + "\" exist=\"true\"/>\n");
 						else
-							XmlFilePaths.Append("<File path=\"" + Files.Current.GetAttribute("RelPath", "") + "\" exist=\"false\"/>\n");
+							XmlFilePaths.Append("<File path=\"" + SecurityElement.Escape(Files.Current.GetAttribute("RelPath", "")) + "\" exist=\"false\"/>\n");
 					}
 				}
 				XmlFilePaths.Append("</Files>\n");
@@ -167,6 +173,7 @@ namespace ZaldeVik
 		
 			//load assembly
 			Assembly assem = Assembly.LoadFrom(AssemPath);
+			OpenPaths.Add(AssemPath);
 			// Add all refs
 			AssemblyName[] References = assem.GetReferencedAssemblies();
 			for(int i=0; i< References.Length; i++)
@@ -184,17 +191,17 @@ namespace ZaldeVik
 						if(AssemblyInGac(FullName, Name, out _path))
 						{
 							if(IsDllInCom(FullName))
-								XmlFile.Append("<REF fullname=\"" + FullName + "\" path=\"" + _path + "\" exist=\"true\" loc=\"COM\">\n" );
+								XmlFile.Append("<REF fullname=\"" + FullName + "\" path=\"" + SecurityElement.Escape(_path) + "\" exist=\"true\" loc=\"COM\">\n" );
 							else
-								XmlFile.Append("<REF fullname=\"" + FullName + "\" path=\"" + _path + "\" exist=\"true\" loc=\"GAC\">\n" );
+								XmlFile.Append("<REF fullname=\"" + FullName + "\" path=\"" + SecurityElement.Escape(_path) + "\" exist=\"true\" loc=\"GAC\">\n" );
 						}
 						else if(AssemblyInBin(FullName, Name, out _path))
 						{
-							XmlFile.Append("<REF fullname=\"" + FullName + "\" path=\"" + _path + "\" exist=\"true\" loc=\"BIN\">\n" );
+							XmlFile.Append("<REF fullname=\"" + FullName + "\" path=\"" + SecurityElement.Escape(_path) + "\" exist=\"true\" loc=\"BIN\">\n" );
 						}
 						else if(AssemblyIsMSCore(FullName, Name, out _path))
 						{
-							XmlFile.Append("<REF fullname=\"" + FullName + "\" path=\"" + _path + "\" exist=\"true\" loc=\"COR\">\n" );
+							XmlFile.Append("<REF fullname=\"" + FullName + "\" path=\"" + SecurityElement.Escape(_path) + "\" exist=\"true\" loc=\"COR\">\n" );
 						}
 						else
 						{
@@ -203,22 +210,22 @@ namespace ZaldeVik
 
 
 
-						// No recursion into framework or system paths, or when nothing was found.
-						// The match ignores case.
-						if(_path.ToLower().IndexOf("framework") == -1 && _path.ToLower().IndexOf("system.") == -1 && _path !="")
+						// No recursion into framework or system paths, into an assembly whose REF is
+						// still open, or when nothing was found. The match ignores case.
+						if(_path.ToLower().IndexOf("framework") == -1 && _path.ToLower().IndexOf("system.") == -1 && _path !="" && !OpenPaths.Contains(_path))
 							AddReferenceToXml(_path);
 						XmlFile.Append("</REF>\n");
 				}
 			
 			}
-		
+			OpenPaths.Remove(AssemPath);
 		}
 		private bool AssemblyInBin(string inFullName, string asmName, out string Path)
 		{
 			bool ret = false;
 			string path;
 			// check if its a file or dir
-			if(m_FilePath.IndexOf(".dll") > -1 || m_FilePath.IndexOf(".exe") > -1)
+			if(m_FilePath.ToLower().IndexOf(".dll") > -1 || m_FilePath.ToLower().IndexOf(".exe") > -1)
 				path = m_FilePath.Substring(0, m_FilePath.LastIndexOfAny(new char[] {'\\', '/'})+1) + asmName + ".dll";
 			else
 				path = m_FilePath.Substring(0, m_FilePath.LastIndexOfAny(new char[] {'\\', '/'})+1) + "bin" + System.IO.Path.DirectorySeparatorChar + asmName + ".dll";

@@ -63,10 +63,13 @@ namespace ZaldeVik.Tests
 		[Fact]
 		public void CreateInstallCopiesTheProgramItsSharedFilesAndRelXml()
 		{
-			string install = "/tmp/ZaldeVik.Tests.Install/App/";
+			string install = "/tmp/ZaldeVik.Tests.Install/APP/";
 			if(Directory.Exists(install))
 				Directory.Delete(install, true);
-			using(Form1 form = Sample.Go(Sample.App, false))
+			// an upper-case extension is an assembly all the same
+			string upper = Path.Combine(Sample.AppDir, "APP.DLL");
+			File.Copy(Sample.App, upper, true);
+			using(Form1 form = Sample.Go(upper, false))
 			{
 				Assert.True(((Button) Sample.Field(form, "btnInstall")).Enabled);
 				Sample.Click(form, "btnInstall_Click");

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using Xunit;
 
@@ -12,6 +13,16 @@ namespace ZaldeVik.Tests
 		{
 			Assert.DoesNotContain("System.Xml,", new ReadProject(Sample.App, false).GetReferencToFile());
 			Assert.Contains("System.Xml,", new ReadProject(Sample.App, true).GetReferencToFile());
+		}
+
+		[Fact]
+		public void BinAssembliesThatReferenceEachOtherAreNestedOnce()
+		{
+			string dir = Path.Combine(Sample.Root, "cycle");
+			string first = Sample.Compile(Path.Combine(Sample.Root, "stage"), "A", "public class A {}");
+			string b = Sample.Compile(dir, "B", "public class B { public object a = new A(); }", first);
+			string a = Sample.Compile(dir, "A", "public class A { public object b = new B(); }", b);
+			Assert.Equal(2, Regex.Matches(new ReadProject(a, false).GetReferencToFile(), "loc=\"BIN\"").Count);
 		}
 
 		[Fact]

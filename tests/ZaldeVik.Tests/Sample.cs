@@ -13,11 +13,12 @@ namespace ZaldeVik.Tests
 	/// <summary>
 	/// Small assemblies built once for all tests: app/App.dll references app/Lib.dll (BIN),
 	/// Mono.Security (GAC), System.Xml (left out unless All Levels), mscorlib (COR) and
-	/// ghost/Ghost.dll, which is nowhere it is looked for (NON).
+	/// ghost/Ghost.dll, which is nowhere it is looked for (NON). Root's name holds an '&', as a
+	/// user's folder may.
 	/// </summary>
 	internal class Sample
 	{
-		public static readonly string Root = Path.Combine(Path.GetTempPath(), "zaldevik-" + Guid.NewGuid().ToString("N"));
+		public static readonly string Root = Path.Combine(Path.GetTempPath(), "zaldevik&" + Guid.NewGuid().ToString("N"));
 		public static readonly string AppDir = Path.Combine(Root, "app");
 		public static readonly string App;
 		public const string MonoSecurity = "Mono.Security, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756";
@@ -31,7 +32,7 @@ namespace ZaldeVik.Tests
 				lib, ghost, "Mono.Security.dll", "System.Xml.dll");
 		}
 
-		static string Compile(string dir, string name, string source, params string[] refs)
+		public static string Compile(string dir, string name, string source, params string[] refs)
 		{
 			Directory.CreateDirectory(dir);
 			CompilerParameters p = new CompilerParameters(refs, Path.Combine(dir, name + ".dll"));
