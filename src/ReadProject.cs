@@ -55,9 +55,8 @@ namespace ZaldeVik
 			string sPath = m_FilePath.Substring(0, m_FilePath.LastIndexOfAny(new char[] {'\\', '/'})+1) + "bin" + Path.DirectorySeparatorChar + sAssemblyName + ".dll";
 			return sPath;
 			}
-			catch(Exception ex)
+			catch(Exception)
 			{
-				string err = ex.Message;
 				throw;
 			}
 			
@@ -80,33 +79,29 @@ namespace ZaldeVik
 		/// </summary>
 		private bool IsDllInCom( string DllName )
 		{
-			bool ret = false;
 			COMAdminCatalogClass comAdmin = new COMAdminCatalogClass();
-			Interop.COMAdmin.ICatalogCollection _revIApps = 
+			Interop.COMAdmin.ICatalogCollection Apps = 
 				comAdmin.GetCollection("Applications") as Interop.COMAdmin.ICatalogCollection;
-			_revIApps.Populate();
-			foreach (Interop.COMAdmin.ICatalogObject _revIApp in _revIApps) 
+			Apps.Populate();
+			foreach (Interop.COMAdmin.ICatalogObject App in Apps) 
 			{
-				string _revCatKey = (string) _revIApp.Key;
-				string s =  "Components";
-				Interop.COMAdmin.ICatalogCollection _revIComps = null;
+				Interop.COMAdmin.ICatalogCollection Comps = null;
 				try
 				{
-					_revIComps = (Interop.COMAdmin.ICatalogCollection) 
-						_revIApps.GetCollection(s, _revIApp.Key);
+					Comps = (Interop.COMAdmin.ICatalogCollection) 
+						Apps.GetCollection("Components", App.Key);
 				}
-				catch(Exception ex)
+				catch(Exception)
 				{
-					string err = ex.Message;
 					continue;
 				}
-				_revIComps.Populate();
-				foreach (Interop.COMAdmin.ICatalogObject _revIComp in _revIComps) 
+				Comps.Populate();
+				foreach (Interop.COMAdmin.ICatalogObject Comp in Comps) 
 				{
-					string _revCLSID = (string) _revIComp.get_Value("CLSID");
+					string CLSID = (string) Comp.get_Value("CLSID");
 					Microsoft.Win32.RegistryKey CompReg =
 						Microsoft.Win32.Registry.ClassesRoot;
-					string sKeyName = "CLSID\\" + _revCLSID + "\\InprocServer32";
+					string sKeyName = "CLSID\\" + CLSID + "\\InprocServer32";
 					CompReg = CompReg.OpenSubKey(sKeyName);
 					if(CompReg != null)
 					{
@@ -124,7 +119,7 @@ namespace ZaldeVik
 
 
 
-			return ret;
+			return false;
 		}
 
 
