@@ -46,13 +46,13 @@ namespace ZaldeVik
 				System.Data.SqlClient.SqlDataReader reader = command.ExecuteReader();
 
 				ServersData svd;
-				int __i = 0;
+				int i = 0;
 				while(reader.Read()){
 					// Column 1 is read as the ID and column 0 as the name, the reverse of the SELECT
 					// order.
 					svd = new ServersData((int)(reader.GetSqlInt32(1)), (string) reader.GetSqlString(0));
-					ht.Add (__i, svd);
-					__i++;
+					ht.Add (i, svd);
+					i++;
 				}
 				reader.Close();
 				sqlConnection.Close();
@@ -530,8 +530,8 @@ namespace ZaldeVik
 		private void CopyDirContent(string sourceDir, string destDir )
 		{
 			// Copy all files from sourceDir to destDir
-			string[] DestFiles = Directory.GetFiles(sourceDir);
-			foreach(string file in DestFiles)
+			string[] SourceEntries = Directory.GetFiles(sourceDir);
+			foreach(string file in SourceEntries)
 			{
 				string fileName = Path.GetFileName(file);
 				if((File.GetAttributes(sourceDir + fileName) & FileAttributes.ReadOnly) ==  FileAttributes.ReadOnly)
@@ -540,8 +540,8 @@ namespace ZaldeVik
 				}
 				File.Copy(sourceDir + fileName, destDir + fileName, true);
 			}
-			DestFiles = Directory.GetDirectories(sourceDir);
-			foreach(string dir in DestFiles)
+			SourceEntries = Directory.GetDirectories(sourceDir);
+			foreach(string dir in SourceEntries)
 			{
 				// Takes the part after sourceDir, which is the subfolder name since GetDirectories
 				// returns full paths.
@@ -554,17 +554,16 @@ namespace ZaldeVik
 
 		private void CopySharedFiles( string type, string DestDir )
 		{
-			string at = type;
-			XPathNodeIterator trueIter1;
+			XPathNodeIterator Refs;
 			XPathNavigator navigator;
 			XPathDocument RelXPD = new XPathDocument(Environment.CurrentDirectory +@"\Rel.xml");
 			navigator = RelXPD.CreateNavigator();
-			trueIter1 = navigator.Select( "//REF[@loc='" + at + "']");
+			Refs = navigator.Select( "//REF[@loc='" + type + "']");
 
-			while (trueIter1.MoveNext())
+			while (Refs.MoveNext())
 			{
 				// get the path attr
-				string Path2Copy = trueIter1.Current.GetAttribute("path","");
+				string Path2Copy = Refs.Current.GetAttribute("path","");
 				// the local path of the "file:///" URI
 				Path2Copy = new Uri(Path2Copy).LocalPath;
 				// get the file name from the file path
