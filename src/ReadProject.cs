@@ -45,8 +45,6 @@ namespace ZaldeVik
 			XPathNavigator navigator;
 			XPathNodeIterator AssemblyName;
 			string sAssemblyName = "";
-			try
-			{
 			navigator = oXmlReader.CreateNavigator();
 			AssemblyName = navigator.Select("//Settings");
 			// If there are several Settings elements, the last one's AssemblyName wins.
@@ -54,11 +52,6 @@ namespace ZaldeVik
 				sAssemblyName = AssemblyName.Current.GetAttribute("AssemblyName", "");
 			string sPath = m_FilePath.Substring(0, m_FilePath.LastIndexOfAny(new char[] {'\\', '/'})+1) + "bin" + Path.DirectorySeparatorChar + sAssemblyName + ".dll";
 			return sPath;
-			}
-			catch(Exception)
-			{
-				throw;
-			}
 			
 		}
 
